@@ -47,14 +47,14 @@ def control(setup):
 
 replies = {}  # IN endpoint -> responses not yet read
 waiting = []  # IN URBs with no data yet: (endpoint, urb, buffer)
-reapable = []  # completed URBs: (urb, buffer, status, data)
+reapable = []  # completed URBs: (urb, buffer, status, offset of the data in the buffer, data)
 
 
 def serve():
     for item in list(waiting):
         if replies.get(item[0]):
             waiting.remove(item)
-            reapable.append(item[1:] + (0, replies[item[0]].pop(0)))
+            reapable.append(item[1:] + (0, 0, replies[item[0]].pop(0)))
 
 
 def handle(handler, client):
@@ -66,23 +66,22 @@ def handle(handler, client):
         data = bytes(buffer.retrieve())
         if urb_type == 2:
             reply = control(data[:8])
-            reapable.append((urb, buffer, -errno.EPIPE if reply is None else 0, data[:8] + (reply or b'')))
+            reapable.append((urb, buffer, -errno.EPIPE if reply is None else 0, 8, reply or b''))
         elif endpoint & 0x80:
             waiting.append((endpoint, urb, buffer))
         else:
             replies.setdefault(endpoint | 0x80, []).append(answer(data))
-            reapable.append((urb, buffer, 0, data))
+            reapable.append((urb, buffer, 0, 0, data))
         serve()
         client.complete(0, 0)
     elif request in (0x4008550C, 0x4008550D):  # REAPURB, REAPURBNDELAY
         if not reapable:
             client.complete(-1, errno.EAGAIN)
             return True
-        urb, buffer, status, data = reapable.pop(0)
-        buffer.update(0, data)
-        actual = len(data) - 8 if urb.retrieve()[0] == 2 else len(data)
+        urb, buffer, status, offset, data = reapable.pop(0)
+        buffer.update(offset, data)
         urb.update(4, struct.pack('<i', status))
-        urb.update(28, struct.pack('<i', actual))
+        urb.update(28, struct.pack('<i', len(data)))
         argument.resolve(0, 8).set_ptr(0, urb)
         client.complete(0, 0)
     elif request == 0x550B:  # DISCARDURB
@@ -90,7 +89,7 @@ def handle(handler, client):
         found = [item for item in waiting if item[1].client_addr == address]
         for item in found:
             waiting.remove(item)
-            reapable.append(item[1:] + (-errno.ENOENT, b''))
+            reapable.append(item[1:] + (-errno.ENOENT, 0, b''))
         client.complete(0 if found else -1, 0 if found else errno.EINVAL)
     elif request in (0x5514, 0x80045505, 0x8004550F, 0x80045510, 0x80085504):
         client.complete(0, 0)  # RESET, SETCONFIGURATION, CLAIMINTERFACE, RELEASEINTERFACE, SETINTERFACE
