@@ -99,9 +99,9 @@ namespace DAPLink.Net.Transport
                     dev.ClaimInterface(this.Interface);
                     dev.SetAltInterface(0);
 
-                    this.Recv = dev.OpenEndpointReader((LibUsbDotNet.Main.ReadEndpointID)(byte)this.RecvEP, 1024);
+                    this.Recv = dev.OpenEndpointReader((LibUsbDotNet.Main.ReadEndpointID)this.RecvEP, 1024);
                     this.Recv.ReadFlush();
-                    this.Send = dev.OpenEndpointWriter((LibUsbDotNet.Main.WriteEndpointID)(byte)this.SendEP);
+                    this.Send = dev.OpenEndpointWriter((LibUsbDotNet.Main.WriteEndpointID)this.SendEP);
 
                     this.Device = dev;
                 }
@@ -234,8 +234,8 @@ namespace DAPLink.Net.Transport
         public string Name { get; set; } = "Unknow";
         public DeviceType Type { get; set; } = DeviceType.Unknow;
         public int Interface { get; set; } = -1;
-        public int SendEP { get; set; } = (int) (-1);
-        public int RecvEP { get; set; } = (int) (-1);
+        public int SendEP { get; set; } = -1;
+        public int RecvEP { get; set; } = -1;
         public string SerialNumber { get; set; } = "";
         public uint PacketSize { get; } = 64;
 
