@@ -202,11 +202,7 @@ namespace DAPLink.Net.Transport
 
             int timeout_ms = 1000;
 
-            Error generalError;   
-            
-            generalError = this.Send.Write(data, timeout_ms, out int writeCount);
-
-            return (TransportError)generalError;
+            return (TransportError)this.Send.Write(data, timeout_ms, out int writeCount);
         }
 
         public TransportError ReadFlush()
@@ -216,9 +212,7 @@ namespace DAPLink.Net.Transport
                 return TransportError.NoDevice;
             }
 
-            Error generalError = this.Recv.ReadFlush();
-
-            return (TransportError)generalError;
+            return (TransportError)this.Recv.ReadFlush();
         }
 
         public override string ToString()
