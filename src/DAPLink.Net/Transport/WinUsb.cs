@@ -13,10 +13,10 @@ namespace DAPLink.Net.Transport
         public TransportError Result { get; set; }
         public byte[] Data { get; set; }
 
-        public TransportResult(TransportError error, byte[] b)
+        public TransportResult(TransportError error, byte[] data)
         {
             this.Result = error;
-            this.Data = b;
+            this.Data = data;
         }
     }
 
@@ -87,8 +87,8 @@ namespace DAPLink.Net.Transport
                         break;
                     }
 
-                    UsbConfigInfo config1 = dev.Configs[0];
-                    ReadOnlyCollection<LibUsbDotNet.Info.UsbInterfaceInfo> interfaceInfoList = config1.Interfaces;
+                    UsbConfigInfo config = dev.Configs[0];
+                    ReadOnlyCollection<LibUsbDotNet.Info.UsbInterfaceInfo> interfaceInfoList = config.Interfaces;
                     if (interfaceInfoList.Count < this.Interface - 1)
                     {
                         found = false;
@@ -237,19 +237,19 @@ namespace DAPLink.Net.Transport
         {
             List<WinUsb> winUsbs = new List<WinUsb>();
 
-            using (UsbContext UsbContext = new UsbContext())
-            using (UsbDeviceCollection AllDevices = UsbContext.List())
+            using (UsbContext context = new UsbContext())
+            using (UsbDeviceCollection allDevices = context.List())
             {
-                foreach (IUsbDevice Device in AllDevices)
+                foreach (IUsbDevice device in allDevices)
                 {
-                    if (!Device.TryOpen())
+                    if (!device.TryOpen())
                     {
                         continue;
                     }
 
                     try
                     {
-                        UsbConfigInfo config = Device.Configs[0];
+                        UsbConfigInfo config = device.Configs[0];
                         ReadOnlyCollection<LibUsbDotNet.Info.UsbInterfaceInfo>  interfaceInfoList = config.Interfaces;
                         for (int i = 0; i < interfaceInfoList.Count; i++)
                         {
@@ -264,23 +264,23 @@ namespace DAPLink.Net.Transport
                             if (product.ToUpper().Contains("CMSIS-DAP"))
                             {
                                 WinUsb winUsb = new WinUsb();
-                                winUsb.Vid = Device.VendorId;
-                                winUsb.Pid = Device.ProductId;
-                                winUsb.SerialNumber = Device.Info.SerialNumber;
+                                winUsb.Vid = device.VendorId;
+                                winUsb.Pid = device.ProductId;
+                                winUsb.SerialNumber = device.Info.SerialNumber;
                                 winUsb.Name = product;
 
                                 ReadOnlyCollection<LibUsbDotNet.Info.UsbEndpointInfo> endpoints = interfaceInfo.Endpoints;
                                 for (int j = 0; j < endpoints.Count; j++)
                                 {
-                                    byte com = endpoints[j].EndpointAddress;
+                                    byte address = endpoints[j].EndpointAddress;
                                     
-                                    if (com < 0x80 && winUsb.SendEP == -1)
+                                    if (address < 0x80 && winUsb.SendEP == -1)
                                     {
-                                        winUsb.SendEP = com;
+                                        winUsb.SendEP = address;
                                     }
-                                    else if (com >= 0x80 && winUsb.RecvEP == -1)
+                                    else if (address >= 0x80 && winUsb.RecvEP == -1)
                                     {
-                                        winUsb.RecvEP = com;
+                                        winUsb.RecvEP = address;
                                     } 
                                 }
 
@@ -305,7 +305,7 @@ namespace DAPLink.Net.Transport
                     {
                     }
 
-                    Device.Close();
+                    device.Close();
                 }
             }
 
